@@ -2,7 +2,7 @@ using Macross.Json.Extensions;
 using Microsoft.Extensions.Configuration;
 using Print.Events.Helper.IssueReporting;
 using Print.Events.UI.ErrorNotifyer;
-using Print.Events.UI.Models;
+using Print.Events.Printer.Models;
 using Sentry;
 using Serilog;
 using Serilog.Events;

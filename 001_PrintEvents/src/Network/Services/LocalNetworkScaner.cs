@@ -50,13 +50,12 @@ namespace Print.Events.Network.Services
 			try
 			{
 				// Probes only the loopback interface, so a port held on another address may still
-				// be reported free. Disposing the listener releases the port, so another process
+				// be reported free. Stopping the listener releases the port, so another process
 				// can take it before the caller binds.
-				using (var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, port))
-				{
-					listener.Start();
-					return true;
-				}
+				var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, port);
+				listener.Start();
+				listener.Stop();
+				return true;
 			}
 			catch (SocketException ex)
 			{

@@ -10,7 +10,6 @@ using Print.Events.DB.Services;
 using Print.Events.Helper;
 using Print.Events.Helper.IssueReporting;
 using Print.Events.UI.ErrorNotifyer;
-using Print.Events.UI.MainWindow;
 using Serilog;
 using PrinterSettings = Print.Events.Printer.Models.PrinterSettings;
 
@@ -93,7 +92,7 @@ namespace Print.Events.Printer.Services
                 // taken as 0 by the fallback below.
                 var printerInfo = _dbService != null
                     ? await _dbService.GetByIdAsync(requestedPrinter.Id.ToString())
-                    : new PrinterInfo { Name = requestedPrinter.OriginalName, GeneratedId = Guid.NewGuid().ToString() };
+                    : new DB.Entities.PrinterInfo { Name = requestedPrinter.OriginalName, GeneratedId = Guid.NewGuid().ToString() };
                 // The page count from the database is passed on as the page index. It only appears
                 // in the document name.
                 var pagesEndToEndCount = printerInfo?.PagesCount ?? 0;

@@ -717,7 +717,7 @@ public class PrinterService : IPrinterService
 
         var processedFile = fileToPrint;
 
-        await using var stream = new FileStream(filePath, FileMode.CreateNew);
+        using var stream = new FileStream(filePath, FileMode.CreateNew);
 
         using var ms = new MemoryStream(processedFile);
 

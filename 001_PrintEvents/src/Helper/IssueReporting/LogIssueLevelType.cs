@@ -1,0 +1,8 @@
+namespace Print.Events.Helper.IssueReporting;
+
+public enum LogIssueLevelType
+{
+    Informational,
+    Warning,
+    Error
+}
