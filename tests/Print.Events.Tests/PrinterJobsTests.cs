@@ -1,0 +1,125 @@
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using Microsoft.Extensions.Configuration;
+using Print.Events.DB.Services;
+using Print.Events.Printer.Models;
+using Print.Events.Printer.Models.Enums;
+using Print.Events.Printer.Services;
+using Print.Events.UI.ErrorNotifyer;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Print.Events.Tests;
+
+/// <summary>
+/// The printer jobs through PrinterService as the program joins it, against the stand-in printers
+/// that stubs/setup.sh adds: DS620 (DNP-like, dnpusb backend), Office and PDF.
+/// </summary>
+public class PrinterJobsTests
+{
+    private const string StandInState = "/var/spool/dnp-standin";
+    private readonly PrinterService _printerService;
+
+    public PrinterJobsTests()
+    {
+        StartAppSettings.IsShowNonPhotoPrinters = false;
+        StartAppSettings.HideVirtualPrinters = false;
+        StartAppSettings.Is2inchCutEnabled = false;
+        StartAppSettings.IsPrintingEnabled = true;
+        StartAppSettings.IsPreviewEnabled = false;
+        var db = new DbService();
+        _printerService = new PrinterService(new PrintRawDataService(db, new ConfigurationBuilder().Build()), db);
+    }
+
+    private static void Lp(string command, string printer) => Process.Start(command, printer)!.WaitForExit();
+
+    [Fact]
+    public void PhotoPrinterIsListedOncePerPaperWithItsMediaAndStatus()
+    {
+        var printers = _printerService.GetPrintersForiOS();
+
+        Assert.Equal(new[] { "DS620 (6x4)", "DS620 PR (6x4)", "DS620 (7x5)", "DS620 (8x6)" }, printers.Select(p => p.Name));
+        var sixByFour = printers[0];
+        Assert.True(int.Parse(sixByFour.RemainingMediaAmount) > 0);
+        Assert.Equal(("6x4", StatusType.Ready, Printer.PrinterInfo.DnpPrinterModelType.DS620),
+            (sixByFour.MediaType, sixByFour.Status, sixByFour.DnpPrinterModelType));
+        Assert.Equal((6d, 4d, "(6x4)"), (sixByFour.ParsedPaperWidth, sixByFour.ParsedPaperHeight, sixByFour.OriginalCurrentPaperName));
+        Assert.Equal(printers.Count, printers.Select(p => p.Id).Distinct().Count());
+    }
+
+    [Fact]
+    public async Task TwoInchStripEntriesFollowTheWhitelistWhenEnabled()
+    {
+        StartAppSettings.Is2inchCutEnabled = true;
+
+        var strips = (await _printerService.GetAsync()).Where(p => p.Is2inchCut).ToList();
+
+        Assert.Equal(new[] { "DS620 (2-2x6)", "DS620 PR (2-2x6)" }, strips.Select(p => p.Name));
+        Assert.Equal((6d, 2d), (strips[0].PartWidth, strips[0].PartHeight));
+    }
+
+    [Fact]
+    public void DisplaySettingsShowOfficeAndHideVirtualPrinters()
+    {
+        StartAppSettings.IsShowNonPhotoPrinters = true;
+        var all = _printerService.InitPrinters().Select(p => p.Name).ToList();
+        StartAppSettings.HideVirtualPrinters = true;
+        var real = _printerService.InitPrinters().Select(p => p.Name).ToList();
+
+        Assert.Contains("Office", all);
+        Assert.Contains("PDF", all);
+        Assert.Contains("Office", real);
+        Assert.DoesNotContain("PDF", real);
+        Assert.Contains("DS620 (6x4)", real);
+    }
+
+    [Fact]
+    public void DisabledQueueIsListedOffline()
+    {
+        Lp("cupsdisable", "DS620");
+        try
+        {
+            var printer = _printerService.GetPrintersForiOS().First();
+            Assert.Equal((StatusType.Offline, "Offline"), (printer.Status, printer.CombinedErrorState));
+        }
+        finally
+        {
+            Lp("cupsenable", "DS620");
+        }
+    }
+
+    [Fact]
+    public async Task UploadedImageIsPrintedOnTheChosenPaperAndUsesUpMedia()
+    {
+        var entry = _printerService.GetPrintersForiOS().Single(p => p.Name == "DS620 PR (6x4)");
+        var remaining = int.Parse(entry.RemainingMediaAmount);
+        var jobsBefore = Directory.Exists(StandInState + "/jobs") ? Directory.GetFiles(StandInState + "/jobs", "*.ps") : Array.Empty<string>();
+        using var image = new Bitmap(600, 400);
+        using var jpeg = new MemoryStream();
+        image.Save(jpeg, ImageFormat.Jpeg);
+
+        var upload = await _printerService.UploadJpgImageAsync(jpeg.ToArray());
+        var printed = await _printerService.PrintAsync(new PrintFileRequest
+            { PrinterId = entry.Id.ToString(), FileToken = upload.FileToken, NumberOfCopies = 2, Overscan = 2 });
+
+        Assert.True(printed, string.Join("; ", ErrorNotifyer.PrintIssues.Select(i => i.Message)));
+        var deadline = DateTime.Now.AddSeconds(30);
+        while (int.Parse(_printerService.GetPrintersForiOS()[0].RemainingMediaAmount) != remaining - 2 && DateTime.Now < deadline)
+            await Task.Delay(500);
+        Assert.Equal(remaining - 2, int.Parse(_printerService.GetPrintersForiOS()[0].RemainingMediaAmount));
+        var job = Directory.GetFiles(StandInState + "/jobs", "*.ps").Except(jobsBefore).Single();
+        Assert.Contains("%%BoundingBox: 0 0 288 432", File.ReadAllText(job));
+    }
+
+    [Fact]
+    public async Task PrintWithAWrongFileTokenReportsTheMissingImage()
+    {
+        var entry = _printerService.GetPrintersForiOS().First();
+
+        Assert.False(await _printerService.PrintAsync(new PrintFileRequest { PrinterId = entry.Id.ToString(), FileToken = Guid.NewGuid().ToString() }));
+
+        Assert.Contains(ErrorNotifyer.PrintIssues, issue => issue.StatusCode == 417 && issue.Source == "ReadFileAsync");
+    }
+}
