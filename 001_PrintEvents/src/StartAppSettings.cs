@@ -16,6 +16,17 @@ public static class StartAppSettings
 
     public static string SentryEnvironment { get; set; } = "production";
 
+    /// <summary>The address NetworkHelper.IsSentryReachableAsync asks.</summary>
+    public static string SentryReachabilityUrl { get; set; } = "https://SENTRY_ORG_ID.ingest.de.sentry.io/api/0/";
+
+    /// <summary>The address NetworkHelper.IsNetworkAvailableAsync asks.</summary>
+    public static string NetworkCheckUrl { get; set; } = "http://www.google.com";
+
+    /// <summary>The host and port LogHelper.QuickConnectivityCheck connects to.</summary>
+    public static string ConnectivityCheckHost { get; set; } = "8.8.8.8";
+
+    public static int ConnectivityCheckPort { get; set; } = 53;
+
     /// <summary>Milliseconds between UI status updates.</summary>
     public static int UiUpdateRate { get; set; } = 5000;
 

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using Microsoft.Extensions.Configuration;
 using Print.Events.DB.Services;
+using Print.Events.Helper;
 using Print.Events.Printer.Models;
 using Print.Events.Printer.Models.Enums;
 using Print.Events.Printer.Services;
@@ -34,6 +35,12 @@ public class PrinterJobsTests
     }
 
     private static void Lp(string command, string printer) => Process.Start(command, printer)!.WaitForExit();
+
+    private static async Task WaitForEmptyQueueAsync()
+    {
+        for (var i = 0; i < 60 && (await PrinterHelper.GetWmiResultsAsync("SELECT * FROM Win32_PrintJob")).Count > 0; i++)
+            await Task.Delay(500);
+    }
 
     [Fact]
     public void PhotoPrinterIsListedOncePerPaperWithItsMediaAndStatus()
@@ -93,6 +100,7 @@ public class PrinterJobsTests
     [Fact]
     public async Task UploadedImageIsPrintedOnTheChosenPaperAndUsesUpMedia()
     {
+        await WaitForEmptyQueueAsync();
         var entry = _printerService.GetPrintersForiOS().Single(p => p.Name == "DS620 PR (6x4)");
         var remaining = int.Parse(entry.RemainingMediaAmount);
         var jobsBefore = Directory.Exists(StandInState + "/jobs") ? Directory.GetFiles(StandInState + "/jobs", "*.ps") : Array.Empty<string>();
@@ -105,9 +113,7 @@ public class PrinterJobsTests
             { PrinterId = entry.Id.ToString(), FileToken = upload.FileToken, NumberOfCopies = 2, Overscan = 2 });
 
         Assert.True(printed, string.Join("; ", ErrorNotifyer.PrintIssues.Select(i => i.Message)));
-        var deadline = DateTime.Now.AddSeconds(30);
-        while (int.Parse(_printerService.GetPrintersForiOS()[0].RemainingMediaAmount) != remaining - 2 && DateTime.Now < deadline)
-            await Task.Delay(500);
+        await WaitForEmptyQueueAsync();
         Assert.Equal(remaining - 2, int.Parse(_printerService.GetPrintersForiOS()[0].RemainingMediaAmount));
         var job = Directory.GetFiles(StandInState + "/jobs", "*.ps").Except(jobsBefore).Single();
         Assert.Contains("%%BoundingBox: 0 0 288 432", File.ReadAllText(job));

@@ -484,8 +484,8 @@ public static class LogHelper
     {
       using (var tcp = new System.Net.Sockets.TcpClient())
       {
-        var result = tcp.BeginConnect("8.8.8.8", 53, null, null); // Google DNS
-        // A two-second limit on a TCP connect to port 53; it reports only that a socket opened,
+        var result = tcp.BeginConnect(StartAppSettings.ConnectivityCheckHost, StartAppSettings.ConnectivityCheckPort, null, null);
+        // A two-second limit on a TCP connect to the configured host; it reports only that a socket opened,
         // not that the tracking service can be reached.
         bool success = result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(2));
         return success;

@@ -17,7 +17,7 @@ public static class NetworkHelper
       using (var client = new HttpClient())
       {
         client.Timeout = TimeSpan.FromSeconds(10);
-        var response = await client.GetAsync("https://SENTRY_ORG_ID.ingest.de.sentry.io/api/0/");
+        var response = await client.GetAsync(StartAppSettings.SentryReachabilityUrl);
         return response.IsSuccessStatusCode;
       }
     }
@@ -36,7 +36,7 @@ public static class NetworkHelper
         client.Timeout = TimeSpan.FromSeconds(5);
         // Uses a five-second timeout; a timeout or a redirect that ends in an error counts as no
         // network.
-        var response = await client.GetAsync("http://www.google.com");
+        var response = await client.GetAsync(StartAppSettings.NetworkCheckUrl);
         return response.IsSuccessStatusCode;
       }
     }
