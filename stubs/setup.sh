@@ -7,7 +7,7 @@
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 export DEBIAN_FRONTEND=noninteractive
-packages="mono-devel libgdiplus gcc cups cups-client cups-bsd printer-driver-cups-pdf xvfb"
+packages="mono-devel mono-utils libgdiplus gcc cups cups-client cups-bsd printer-driver-cups-pdf xvfb"
 if ! dpkg -s $packages >/dev/null 2>&1; then
     apt-get update -qq
     apt-get install -y -qq $packages >/dev/null

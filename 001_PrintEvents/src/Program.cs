@@ -49,7 +49,10 @@ public static class Program
 #if MONO
         new Thread(() =>
         {
-            Mono.Unix.UnixSignal.WaitAny(new[] { new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGTERM) });
+            Mono.Unix.UnixSignal.WaitAny(new[]
+            {
+                new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGTERM), new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGINT)
+            });
             exit.Set();
         }) { IsBackground = true }.Start();
 #endif
