@@ -14,7 +14,9 @@ if ! dpkg -s $packages >/dev/null 2>&1; then
 fi
 install -m 700 "$here/printers/dnpusb" /usr/lib/cups/backend/dnpusb
 mkdir -p /var/spool/dnp-standin
-[ -f /var/spool/dnp-standin/media ] || echo "400 6x4" > /var/spool/dnp-standin/media
+# A new roll of media when there is none or it is used up.
+read -r remaining _ < /var/spool/dnp-standin/media 2>/dev/null || remaining=0
+[ "$remaining" -gt 0 ] || echo "400 6x4" > /var/spool/dnp-standin/media
 running() { lpstat -r 2>/dev/null | grep -q "is running"; }
 running || cupsd
 for _ in $(seq 20); do running && break; sleep 0.5; done
