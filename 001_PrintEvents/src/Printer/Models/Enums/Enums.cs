@@ -43,9 +43,7 @@ public enum ExtendedPrinterStatusEnum
     Printing = 4,
     WarmUp = 5,
     StoppedPrinting = 6,
-    Offline = 7,
-    Paused = 8,
-    Error = 9
+    Offline = 7
 }
 
 /// <summary>
@@ -72,10 +70,6 @@ public enum ExtendedDetectedErrorStateType
 public enum PrinterStateType
 {
     Idle = 0,
-    Paused = 1,
-    Error = 2,
-    PaperJam = 8,
-    PaperOut = 16,
     Offline = 128,
     Printing = 1024
 }
