@@ -15,7 +15,7 @@ fi
 install -m 700 "$here/printers/dnpusb" /usr/lib/cups/backend/dnpusb
 mkdir -p /var/spool/dnp-standin
 # A new roll of media when there is none or it is used up.
-read -r remaining _ < /var/spool/dnp-standin/media 2>/dev/null || remaining=0
+read -r remaining _ 2>/dev/null < /var/spool/dnp-standin/media || remaining=0
 [ "$remaining" -gt 0 ] || echo "400 6x4" > /var/spool/dnp-standin/media
 running() { lpstat -r 2>/dev/null | grep -q "is running"; }
 running || cupsd

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Windows.Forms;
 using Microsoft.Extensions.Configuration;
 using Print.Events.DB.Services;
 using Print.Events.Helper;
@@ -117,6 +118,40 @@ public class PrinterJobsTests
         Assert.Equal(remaining - 2, int.Parse(_printerService.GetPrintersForiOS()[0].RemainingMediaAmount));
         var job = Directory.GetFiles(StandInState + "/jobs", "*.ps").Except(jobsBefore).Single();
         Assert.Contains("%%BoundingBox: 0 0 288 432", File.ReadAllText(job));
+    }
+
+    [Fact]
+    public async Task WithThePreviewOnTheImageIsPrintedOnceThePreviewIsClosed()
+    {
+        if (Environment.GetEnvironmentVariable("DISPLAY") is null)
+        {
+            // An Xvfb for WinForms that ends 2 s after this process, its last client, has left it.
+            var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -terminate 2") { UseShellExecute = false, RedirectStandardOutput = true })!;
+            Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
+        }
+        await WaitForEmptyQueueAsync();
+        var entry = _printerService.GetPrintersForiOS()[0];
+        var jobsBefore = Directory.Exists(StandInState + "/jobs") ? Directory.GetFiles(StandInState + "/jobs", "*.ps") : Array.Empty<string>();
+        using var image = new Bitmap(600, 400);
+        using var jpeg = new MemoryStream();
+        image.Save(jpeg, ImageFormat.Jpeg);
+        var upload = await _printerService.UploadJpgImageAsync(jpeg.ToArray());
+        StartAppSettings.IsPreviewEnabled = true;
+        var closePreview = Task.Run(async () =>
+        {
+            for (var i = 0; i < 100 && Application.OpenForms.Count == 0; i++) await Task.Delay(200);
+            await Task.Delay(1000);
+            var preview = Application.OpenForms.OfType<PrintPreviewDialog>().Single();
+            preview.Invoke(new Action(preview.Close));
+        });
+
+        var printed = await _printerService.PrintAsync(new PrintFileRequest
+            { PrinterId = entry.Id.ToString(), FileToken = upload.FileToken, NumberOfCopies = 1 });
+
+        await closePreview;
+        Assert.True(printed, string.Join("; ", ErrorNotifyer.PrintIssues.Select(i => i.Message)));
+        await WaitForEmptyQueueAsync();
+        Assert.Single(Directory.GetFiles(StandInState + "/jobs", "*.ps").Except(jobsBefore));
     }
 
     [Fact]

@@ -430,9 +430,11 @@ namespace Print.Events.Printer.Services
                 {
                     PrintPreviewDialog printPreviewDialog = new PrintPreviewDialog();
                     printPreviewDialog.Document = printDoc;
+                    var printController = printDoc.PrintController;
                     // The preview dialog blocks until it is closed. Actual printing happens
                     // afterwards with the same document, so PrintPage runs again for the real job.
                     printPreviewDialog.ShowDialog();
+                    printDoc.PrintController = printController;
                 }
 
                 printDoc.Print();
