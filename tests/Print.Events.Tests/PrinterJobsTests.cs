@@ -37,6 +37,18 @@ public class PrinterJobsTests
 
     private static void Lp(string command, string printer) => Process.Start(command, printer)!.WaitForExit();
 
+    private static string[] JobFiles() =>
+        Directory.Exists(StandInState + "/jobs") ? Directory.GetFiles(StandInState + "/jobs", "*.ps") : Array.Empty<string>();
+
+    /// <summary>A 600 x 400 JPEG, as the iOS app uploads it.</summary>
+    internal static byte[] Jpeg()
+    {
+        using var image = new Bitmap(600, 400);
+        using var jpeg = new MemoryStream();
+        image.Save(jpeg, ImageFormat.Jpeg);
+        return jpeg.ToArray();
+    }
+
     private static async Task WaitForEmptyQueueAsync()
     {
         for (var i = 0; i < 60 && (await PrinterHelper.GetWmiResultsAsync("SELECT * FROM Win32_PrintJob")).Count > 0; i++)
@@ -104,19 +116,16 @@ public class PrinterJobsTests
         await WaitForEmptyQueueAsync();
         var entry = _printerService.GetPrintersForiOS().Single(p => p.Name == "DS620 PR (6x4)");
         var remaining = int.Parse(entry.RemainingMediaAmount);
-        var jobsBefore = Directory.Exists(StandInState + "/jobs") ? Directory.GetFiles(StandInState + "/jobs", "*.ps") : Array.Empty<string>();
-        using var image = new Bitmap(600, 400);
-        using var jpeg = new MemoryStream();
-        image.Save(jpeg, ImageFormat.Jpeg);
+        var jobsBefore = JobFiles();
 
-        var upload = await _printerService.UploadJpgImageAsync(jpeg.ToArray());
+        var upload = await _printerService.UploadJpgImageAsync(Jpeg());
         var printed = await _printerService.PrintAsync(new PrintFileRequest
             { PrinterId = entry.Id.ToString(), FileToken = upload.FileToken, NumberOfCopies = 2, Overscan = 2 });
 
         Assert.True(printed, string.Join("; ", ErrorNotifyer.PrintIssues.Select(i => i.Message)));
         await WaitForEmptyQueueAsync();
         Assert.Equal(remaining - 2, int.Parse(_printerService.GetPrintersForiOS()[0].RemainingMediaAmount));
-        var job = Directory.GetFiles(StandInState + "/jobs", "*.ps").Except(jobsBefore).Single();
+        var job = JobFiles().Except(jobsBefore).Single();
         Assert.Contains("%%BoundingBox: 0 0 288 432", File.ReadAllText(job));
     }
 
@@ -131,11 +140,8 @@ public class PrinterJobsTests
         }
         await WaitForEmptyQueueAsync();
         var entry = _printerService.GetPrintersForiOS()[0];
-        var jobsBefore = Directory.Exists(StandInState + "/jobs") ? Directory.GetFiles(StandInState + "/jobs", "*.ps") : Array.Empty<string>();
-        using var image = new Bitmap(600, 400);
-        using var jpeg = new MemoryStream();
-        image.Save(jpeg, ImageFormat.Jpeg);
-        var upload = await _printerService.UploadJpgImageAsync(jpeg.ToArray());
+        var jobsBefore = JobFiles();
+        var upload = await _printerService.UploadJpgImageAsync(Jpeg());
         StartAppSettings.IsPreviewEnabled = true;
         var closePreview = Task.Run(async () =>
         {
@@ -151,7 +157,7 @@ public class PrinterJobsTests
         await closePreview;
         Assert.True(printed, string.Join("; ", ErrorNotifyer.PrintIssues.Select(i => i.Message)));
         await WaitForEmptyQueueAsync();
-        Assert.Single(Directory.GetFiles(StandInState + "/jobs", "*.ps").Except(jobsBefore));
+        Assert.Single(JobFiles().Except(jobsBefore));
     }
 
     [Fact]

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -63,10 +61,7 @@ public class ProgramTests : IDisposable
     [Fact]
     public async Task UploadedImageIsPrintedAndFailedPrintsReturnTheirIssues()
     {
-        using var image = new Bitmap(600, 400);
-        using var jpeg = new MemoryStream();
-        image.Save(jpeg, ImageFormat.Jpeg);
-        var (uploadStatus, upload) = await SendAsync(HttpMethod.Post, "files", new ByteArrayContent(jpeg.ToArray()));
+        var (uploadStatus, upload) = await SendAsync(HttpMethod.Post, "files", new ByteArrayContent(PrinterJobsTests.Jpeg()));
         Assert.Equal(HttpStatusCode.Created, uploadStatus);
         var token = upload.GetProperty("fileToken").GetString();
         var printerId = (await SendAsync(HttpMethod.Get, "printers")).body[0].GetProperty("id").GetString();
