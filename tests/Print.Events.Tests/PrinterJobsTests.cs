@@ -152,12 +152,13 @@ public class PrinterJobsTests
         });
 
         var printed = await _printerService.PrintAsync(new PrintFileRequest
-            { PrinterId = entry.Id.ToString(), FileToken = upload.FileToken, NumberOfCopies = 1 });
+            { PrinterId = entry.Id.ToString(), FileToken = upload.FileToken, NumberOfCopies = 2 });
 
         await closePreview;
         Assert.True(printed, string.Join("; ", ErrorNotifyer.PrintIssues.Select(i => i.Message)));
         await WaitForEmptyQueueAsync();
-        Assert.Single(JobFiles().Except(jobsBefore));
+        var job = JobFiles().Except(jobsBefore).Single();
+        Assert.Contains("%%Pages: 2", File.ReadAllText(job));
     }
 
     [Fact]

@@ -471,6 +471,8 @@ namespace Print.Events.Printer.Services
                 loadedImage = Image.FromStream(ms);
             }
 
+            // The preview runs the document once before the print, so the count starts again each run.
+            printDoc.BeginPrint += (sender, e) => currentPage = 0;
             printDoc.PrintPage += (sender, e) =>
             {
                 var image = loadedImage;
