@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Extensions.Configuration;
 using Print.Events.DB.Services;
@@ -40,10 +41,10 @@ public class PrinterJobsTests
     private static string[] JobFiles() =>
         Directory.Exists(StandInState + "/jobs") ? Directory.GetFiles(StandInState + "/jobs", "*.ps") : Array.Empty<string>();
 
-    /// <summary>A 600 x 400 JPEG, as the iOS app uploads it.</summary>
-    internal static byte[] Jpeg()
+    /// <summary>A JPEG of the given width and 2/3 of it as height (600 x 400), as the iOS app uploads it.</summary>
+    internal static byte[] Jpeg(int width = 600)
     {
-        using var image = new Bitmap(600, 400);
+        using var image = new Bitmap(width, width * 2 / 3);
         using var jpeg = new MemoryStream();
         image.Save(jpeg, ImageFormat.Jpeg);
         return jpeg.ToArray();
@@ -98,6 +99,7 @@ public class PrinterJobsTests
     [Fact]
     public void DisabledQueueIsListedOffline()
     {
+        Assert.NotEqual("Offline", _printerService.GetPrintersForiOS().First().CombinedErrorState);
         Lp("cupsdisable", "DS620");
         try
         {
@@ -127,6 +129,25 @@ public class PrinterJobsTests
         Assert.Equal(remaining - 2, int.Parse(_printerService.GetPrintersForiOS()[0].RemainingMediaAmount));
         var job = JobFiles().Except(jobsBefore).Single();
         Assert.Contains("%%BoundingBox: 0 0 288 432", File.ReadAllText(job));
+    }
+
+    [Fact]
+    public async Task PrintsAtOnceOrBehindQueuedJobsKeepTheirOwnImagesAndJobIds()
+    {
+        await WaitForEmptyQueueAsync();
+        var printRawDataService = new PrintRawDataService(new DbService(), new ConfigurationBuilder().Build());
+        var jobsBefore = JobFiles();
+        // Mono's System.Drawing fills its per-queue settings cache unguarded: filled once here, so the two prints don't race on it.
+        Assert.NotNull(new System.Drawing.Printing.PrinterSettings { PrinterName = "DS620" }.DefaultPageSettings.PaperSize);
+
+        await Task.WhenAll(new[] { 600, 300 }.Select(width => Task.Run(() =>
+            printRawDataService.PrintAndMonitorAsync(Jpeg(width), _printerService.GetPrintersForiOS()[0], 0))));
+        var lastJobId = await printRawDataService.PrintAndMonitorAsync(Jpeg(150), _printerService.GetPrintersForiOS()[0], 0);
+
+        await WaitForEmptyQueueAsync();
+        Assert.Contains("/Width 150", File.ReadAllText($"{StandInState}/jobs/job-{lastJobId}.ps"));
+        Assert.Equal(new[] { "/Width 150", "/Width 300", "/Width 600" },
+            JobFiles().Except(jobsBefore).Select(job => Regex.Match(File.ReadAllText(job), @"/Width \d+").Value).OrderBy(width => width));
     }
 
     [Fact]

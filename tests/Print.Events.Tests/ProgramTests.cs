@@ -107,6 +107,11 @@ public class ProgramTests : IDisposable
             StartAppSettings.SentryDsn = $"http://key@127.0.0.1:{port}/1";
             StartAppSettings.SentryReachabilityUrl = $"http://127.0.0.1:{port}/api/0/";
             while (!await NetworkHelper.IsSentryReachableAsync()) await Task.Delay(200);
+            StartAppSettings.ConnectivityCheckHost = "127.0.0.1";
+            StartAppSettings.ConnectivityCheckPort = port;
+            Assert.True(LogHelper.QuickConnectivityCheck());
+            StartAppSettings.ConnectivityCheckPort = new LocalNetworkScaner().FindAvailablePort(5500, 5600);
+            Assert.False(LogHelper.QuickConnectivityCheck());
             Log.Logger = LogHelper.CreateLoggerWithSentry();
 
             Program.ReportCrash(new InvalidOperationException("crash for the test"));

@@ -374,7 +374,10 @@ public static class LogHelper
     {
       try
       {
-        foreach (var line in File.ReadLines(file))   //do not load the file in the memory...
+        // Write sharing lets the file be read while the logger still holds it open.
+        using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        string? line;
+        while ((line = reader.ReadLine()) != null)   //do not load the file in the memory...
         {
           // The markers match the level codes that the "u3" output template writes, plus stack
           // traces.
@@ -488,6 +491,8 @@ public static class LogHelper
         // A two-second limit on a TCP connect to the configured host; it reports only that a socket opened,
         // not that the tracking service can be reached.
         bool success = result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(2));
+        // EndConnect throws when the attempt ended in failure, which the catch turns into false.
+        if (success) tcp.EndConnect(result);
         return success;
       }
     }

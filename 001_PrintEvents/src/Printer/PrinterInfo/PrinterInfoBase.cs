@@ -160,7 +160,7 @@ namespace Print.Events.Printer.PrinterInfo
 
         /// <summary>
         /// For a matching printer, a port that does not start with DNPUSB is replaced by DNPUSB1.
-        /// Null means no printer matched or the query failed, and failures are not logged.
+        /// Null means no printer matched or the query failed.
         /// </summary>
         private static string? GetRealDnpPort(string printerName)
         {
@@ -179,8 +179,9 @@ namespace Print.Events.Printer.PrinterInfo
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorNotifyer.Log($"Unexpected error while getting the DNP port for printer '{printerName}'", nameof(GetRealDnpPort), LogIssueLevelType.Error, ex);
             }
             return null;
         }

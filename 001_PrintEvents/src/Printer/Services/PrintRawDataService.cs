@@ -69,9 +69,8 @@ namespace Print.Events.Printer.Services
             var tempImagePath = string.Empty;
             try
             {
-                tempImagePath = Path.Combine(Path.GetTempPath(), "tempImageToPrint.png");
-                // All requests write to the same fixed temp file name, so overlapping print calls
-                // can overwrite or delete each other's image.
+                // Each request has its own temp file, so overlapping print calls keep their images apart.
+                tempImagePath = Path.Combine(Path.GetTempPath(), $"tempImageToPrint_{Guid.NewGuid()}.png");
                 File.WriteAllBytes(tempImagePath, imageData);
             }
             catch (Exception ex)
@@ -253,9 +252,11 @@ namespace Print.Events.Printer.Services
                             ErrorNotifyer.Log(ex.Message + ", printer: " + requestedPrinter.OriginalName, "MonitorPrintingProgressAsync error", LogIssueLevelType.Error, ex, true);
                             IsPrintQueueExceptionOccured = true;
                         }
+
+                        // The job may still be queued, so the next poll looks for it again.
+                        await Task.Delay(1000, CancellationToken.None);
+                        continue;
                     }
-                    // A PrintQueueException leaves job null, so monitoring stops here as if the
-                    // job had left the queue.
                     if (job == null)
                     {
                         Log.Information($"JobId {jobId} - is not found in print queue.");
@@ -306,9 +307,8 @@ namespace Print.Events.Printer.Services
             {
                 try
                 {
-                    // AddPageAsync is not awaited, so this catch sees only exceptions thrown
-                    // before the call returns its task.
-                    _dbService?.AddPageAsync(new PrinterSettings
+                    // needToAddCount is set only with a database service.
+                    await _dbService!.AddPageAsync(new PrinterSettings
                         { Name = requestedPrinter.Name, NumberOfCopies = requestedPrinter.NumberOfCopies, Id = requestedPrinter.Id });
                 }
                 catch (Exception ex)
@@ -360,7 +360,7 @@ namespace Print.Events.Printer.Services
 
             // Try to create a PrintDocument using the printer specified in requestedPrinter.PrinterName.
             // If the printer does not exist or fails verification, the method logs an error and returns -1.
-            var printDoc = CreatePrintDoc(requestedPrinter.OriginalName);
+            using var printDoc = CreatePrintDoc(requestedPrinter.OriginalName);
 
             if (printDoc == null)
                 return jobId;
@@ -428,7 +428,7 @@ namespace Print.Events.Printer.Services
                 // Show a print preview dialog when preview is enabled.
                 if (StartAppSettings.IsPreviewEnabled)
                 {
-                    PrintPreviewDialog printPreviewDialog = new PrintPreviewDialog();
+                    using PrintPreviewDialog printPreviewDialog = new PrintPreviewDialog();
                     printPreviewDialog.Document = printDoc;
                     var printController = printDoc.PrintController;
                     // The preview dialog blocks until it is closed. Actual printing happens
@@ -464,12 +464,10 @@ namespace Print.Events.Printer.Services
 
             // The file is read into memory first, so the image does not depend on the temp file.
             // That file is deleted in PrintAndMonitorAsync's finally block while the image is
-            // still in use.
+            // still in use. GDI+ reads the stream for the image's lifetime, so it stays open.
             var imageBytes = File.ReadAllBytes(imagePath);
-            using (var ms = new MemoryStream(imageBytes))
-            {
-                loadedImage = Image.FromStream(ms);
-            }
+            loadedImage = Image.FromStream(new MemoryStream(imageBytes));
+            printDoc.Disposed += (sender, e) => loadedImage.Dispose();
 
             // The preview runs the document once before the print, so the count starts again each run.
             printDoc.BeginPrint += (sender, e) => currentPage = 0;
@@ -629,6 +627,7 @@ namespace Print.Events.Printer.Services
 
         private int GetPrintJobId(string printerName)
         {
+            var newestJobId = NotFoundJobId;
             try
             {
                 // Backslashes and single quotes are escaped so the printer name can sit inside the
@@ -644,10 +643,11 @@ namespace Print.Events.Printer.Services
                         var parts = nameProperty.Split(',');
                         // Win32_PrintJob names have the form "printer, id". The LIKE filter is
                         // loose, so the printer part must match the full name exactly. parts[1]
-                        // keeps its leading space, which int.Parse allows by default.
+                        // keeps its leading space, which int.Parse allows by default. Earlier jobs
+                        // may still be queued, so the newest (highest) id is taken.
                         if (parts.Length >= 2 && parts[0] == printerName)
                         {
-                            return int.Parse(parts[1], CultureInfo.InvariantCulture);
+                            newestJobId = Math.Max(newestJobId, int.Parse(parts[1], CultureInfo.InvariantCulture));
                         }
                     }
                 }
@@ -659,7 +659,7 @@ namespace Print.Events.Printer.Services
                 ErrorNotifyer.FillInPrintIssues(msg, ex);
             }
 
-            return NotFoundJobId;
+            return newestJobId;
         }
 
         private void LogPrintDocumentSettings(PrintDocument printDoc)

@@ -241,7 +241,7 @@ public class PrinterService : IPrinterService
     /// <summary>
     /// WMI values come back as text; invariant culture is tried first, then the current culture.
     /// Empty or unreadable input gives 0, which later code reads as a real state (PrinterState 0
-    /// counts as offline).
+    /// is an idle printer).
     /// </summary>
     private static int ParsePrinterStatus(string value)
     {
@@ -345,9 +345,9 @@ public class PrinterService : IPrinterService
             }
         }
 
-        // PrinterState 0, PrinterState 128, WorkOffline, an "Offline" extended status or an
-        // "unknown" status message all count as offline.
-        if ((printerSettings.WorkOffline || printerState == 0 ||
+        // PrinterState 128, WorkOffline, an "Offline" extended status or an "unknown" status
+        // message all count as offline; state 0 is an idle printer.
+        if ((printerSettings.WorkOffline ||
              printerState == 128 || "Offline".Equals(printerSettings.ExtendedPrinterStatus)) ||
             "unknown".Equals(printerSettings.StatusMessage?.ToLower()))
         {
