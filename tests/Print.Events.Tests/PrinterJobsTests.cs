@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Extensions.Configuration;
+using Print.Events.DB.Entities;
 using Print.Events.DB.Services;
 using Print.Events.Helper;
 using Print.Events.Printer.Models;
@@ -131,23 +132,41 @@ public class PrinterJobsTests
         Assert.Contains("%%BoundingBox: 0 0 288 432", File.ReadAllText(job));
     }
 
+    /// <summary>
+    /// The program's database, with the first print's lookup held until the test lets it go: that print
+    /// has written its temp image and waits while another print runs through. (Mono keeps one temp file
+    /// for all its print jobs, so two printDoc.Print() calls at the same instant can't be tried here.)
+    /// </summary>
+    private sealed class FirstLookupHeldDbService(Task release) : IDbService
+    {
+        private readonly DbService _db = new();
+        private int _lookups;
+
+        public async Task<PrinterInfo?> GetByIdAsync(string generatedId)
+        {
+            if (Interlocked.Increment(ref _lookups) == 1) await release;
+            return await _db.GetByIdAsync(generatedId);
+        }
+
+        public Task AddPageAsync(PrinterSettings settings) => _db.AddPageAsync(settings);
+    }
+
     [Fact]
     public async Task PrintsAtOnceOrBehindQueuedJobsKeepTheirOwnImagesAndJobIds()
     {
         await WaitForEmptyQueueAsync();
-        var printRawDataService = new PrintRawDataService(new DbService(), new ConfigurationBuilder().Build());
-        var jobsBefore = JobFiles();
-        // Mono's System.Drawing fills its per-queue settings cache unguarded: filled once here, so the two prints don't race on it.
-        Assert.NotNull(new System.Drawing.Printing.PrinterSettings { PrinterName = "DS620" }.DefaultPageSettings.PaperSize);
+        var secondPrintDone = new TaskCompletionSource<bool>();
+        var printRawDataService = new PrintRawDataService(new FirstLookupHeldDbService(secondPrintDone.Task), new ConfigurationBuilder().Build());
 
-        await Task.WhenAll(new[] { 600, 300 }.Select(width => Task.Run(() =>
-            printRawDataService.PrintAndMonitorAsync(Jpeg(width), _printerService.GetPrintersForiOS()[0], 0))));
+        var firstPrint = printRawDataService.PrintAndMonitorAsync(Jpeg(600), _printerService.GetPrintersForiOS()[0], 0);
+        var secondJobId = await printRawDataService.PrintAndMonitorAsync(Jpeg(300), _printerService.GetPrintersForiOS()[0], 0);
+        secondPrintDone.SetResult(true);
+        var firstJobId = await firstPrint;
         var lastJobId = await printRawDataService.PrintAndMonitorAsync(Jpeg(150), _printerService.GetPrintersForiOS()[0], 0);
 
         await WaitForEmptyQueueAsync();
-        Assert.Contains("/Width 150", File.ReadAllText($"{StandInState}/jobs/job-{lastJobId}.ps"));
-        Assert.Equal(new[] { "/Width 150", "/Width 300", "/Width 600" },
-            JobFiles().Except(jobsBefore).Select(job => Regex.Match(File.ReadAllText(job), @"/Width \d+").Value).OrderBy(width => width));
+        Assert.Equal(new[] { "/Width 600", "/Width 300", "/Width 150" }, new[] { firstJobId, secondJobId, lastJobId }
+            .Select(jobId => Regex.Match(File.ReadAllText($"{StandInState}/jobs/job-{jobId}.ps"), @"/Width \d+").Value));
     }
 
     [Fact]
