@@ -184,12 +184,12 @@ public class PrinterService : IPrinterService
     {
         // Takes the first whitelist key found anywhere in the driver name, case-insensitive, so a
         // driver name holding two keys uses whichever comes first in dictionary order.
-        string qw410 = s_2InchWhiteList.Keys.FirstOrDefault(p =>
+        string whiteListKey = s_2InchWhiteList.Keys.FirstOrDefault(p =>
             printerSettingsClonned.DriverName.ToLower().Contains(p.ToLower()));
         // No whitelist key in the driver name means no strip variants.
-        if (string.IsNullOrEmpty(qw410)) return;
+        if (string.IsNullOrEmpty(whiteListKey)) return;
 
-        var targetPaperSizes = s_2InchWhiteList[qw410];
+        var targetPaperSizes = s_2InchWhiteList[whiteListKey];
         foreach (var targetPaperSize in targetPaperSizes)
         {
             var targetSize = PrinterHelper.ParseTargetPaperSize(targetPaperSize);
@@ -265,7 +265,7 @@ public class PrinterService : IPrinterService
         // digits instead of a name.
         var extendedPrinterStatusEnum = (ExtendedPrinterStatusEnum)extendedPrinterStattus;
         int extendedDetectedErrorState = ParsePrinterStatus(printer.GetPropertyValue("ExtendedDetectedErrorState")?.ToString() ?? string.Empty);
-        var extendedDetectedErrorStateEnum = ((ExtendedDetectedErrorStateType)extendedDetectedErrorState)
+        var extendedDetectedErrorStateStr = ((ExtendedDetectedErrorStateType)extendedDetectedErrorState)
             .GetStringValue();
         var name = GetPrinterProperty(printer, "Name");
         var portName = GetPrinterProperty(printer, "PortName");
@@ -287,7 +287,7 @@ public class PrinterService : IPrinterService
             PrinterStatus = (PrinterStatusType)printerStatus,
             PrinterState = printerStateStr,
             ExtendedPrinterStatus = extendedPrinterStatusEnum.ToString(),
-            ExtendedDetectedErrorState = extendedDetectedErrorStateEnum,
+            ExtendedDetectedErrorState = extendedDetectedErrorStateStr,
             Name = name,
             OriginalName = name,
             PortName = portName,
