@@ -30,9 +30,7 @@ public class PrinterDllDS4080 : IPrinterDll
     /// </summary>
     public int GetMediaCounterExecute(string portName)
     {
-        var ret = GetMediaCounter(PortInitialize(portName));
-
-        return ret;
+        return GetMediaCounter(PortInitialize(portName));
     }
 
     public string? GetMediaTypeExecute(string portName)

@@ -416,9 +416,7 @@ namespace Print.Events.Printer.Services
             {
                 LogPrinterSettings(requestedPrinter);
                 var isPrintPreviewEnabled = StartAppSettings.Printers.Contains(requestedPrinter.OriginalName);
-                var cutCommandFor2in = requestedPrinter.Is2inchCut;
-
-                if (cutCommandFor2in)
+                if (requestedPrinter.Is2inchCut)
                 {
                     // printDoc is passed by reference, so the helper may replace the document
                     // being printed.

@@ -273,9 +273,7 @@ public class PrinterService : IPrinterService
         printerState = ParsePrinterStatus(printer.GetPropertyValue("PrinterState")?.ToString() ?? string.Empty);
         var printerStateStr = ((PrinterStateType)printerState).ToString();
 
-        PrinterSettings? printerSettings;
-
-        printerSettings = new PrinterSettings
+        var printerSettings = new PrinterSettings
         {
             PrintProcessor = GetPrinterProperty(printer, "PrintProcessor") ?? string.Empty,
             DriverName = GetPrinterProperty(printer, "DriverName") ?? string.Empty,
@@ -348,7 +346,7 @@ public class PrinterService : IPrinterService
         // PrinterState 128, WorkOffline, an "Offline" extended status or an "unknown" status
         // message all count as offline; state 0 is an idle printer.
         if ((printerSettings.WorkOffline ||
-             printerState == 128 || "Offline".Equals(printerSettings.ExtendedPrinterStatus)) ||
+             printerState == (int)PrinterStateType.Offline || "Offline".Equals(printerSettings.ExtendedPrinterStatus)) ||
             "unknown".Equals(printerSettings.StatusMessage?.ToLower()))
         {
             printerSettings.CombinedErrorState = CombinedErrorStateType.Offline.GetStringValue();
@@ -496,8 +494,7 @@ public class PrinterService : IPrinterService
                         if (printer == null) continue;
                         try
                         {
-                            var printerState = 0;
-                            var printerSettings = BuildPrinterSettingsFromManagementObject(printer, out printerState,false);
+                            var printerSettings = BuildPrinterSettingsFromManagementObject(printer, out var printerState,false);
                             var isRealPrinter = PrinterHelper.IsRealPrinter(printerSettings.PortName);
                             // Besides virtual printers, network printers are left out here unless
                             // the setting allows them.
@@ -585,11 +582,9 @@ public class PrinterService : IPrinterService
                 GetPrinterProperty(printer, "DetectedErrorState", true);
             var workOffline =
                 (bool)printer["WorkOffline"];
-            var extendedPrinterStatus =
-                0;
             int.TryParse(
                 GetPrinterProperty(printer, "ExtendedPrinterStatus", true),
-                out extendedPrinterStatus);
+                out var extendedPrinterStatus);
 
             // Convert.ToInt32 runs before the null check below; GetPrinterProperty with isNumeric
             // turns a missing value into "0", so printStatus is never null here.
@@ -715,11 +710,9 @@ public class PrinterService : IPrinterService
         // first.
         if (File.Exists(filePath)) File.Delete(filePath);
 
-        var processedFile = fileToPrint;
-
         using var stream = new FileStream(filePath, FileMode.CreateNew);
 
-        using var ms = new MemoryStream(processedFile);
+        using var ms = new MemoryStream(fileToPrint);
 
         await ms.CopyToAsync(stream);
         await stream.DisposeAsync();
